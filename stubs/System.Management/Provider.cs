@@ -107,7 +107,6 @@ namespace System.Management
                 list.Add(o);
                 return o;
             };
-            DriveInfo[] drives = DriveInfo.GetDrives().Where(d => d.DriveType == DriveType.Fixed).ToArray();
             switch (scope.Namespace == @"root\cimv2" ? className.ToLowerInvariant() : string.Empty)
             {
                 case "win32_process":
@@ -131,6 +130,7 @@ namespace System.Management
                     add().Properties.Add("AddressWidth", (ushort)(Environment.Is64BitOperatingSystem ? 64 : 32));
                     break;
                 case "win32_diskpartition":
+                    DriveInfo[] drives = FixedDrives();
                     for (int i = 0; i < drives.Length; i++)
                     {
                         ManagementObject partition = add();
@@ -143,7 +143,7 @@ namespace System.Management
                     }
                     break;
                 case "win32_logicaldisk":
-                    foreach (DriveInfo drive in drives) add().Properties.Add("Name", drive.Name);
+                    foreach (DriveInfo drive in FixedDrives()) add().Properties.Add("Name", drive.Name);
                     break;
                 case "win32_group":
                     foreach (string[] group in File.ReadAllLines("/etc/group").Select(l => l.Split(':')).Where(f => f.Length > 2))
@@ -160,8 +160,14 @@ namespace System.Management
             return list;
         }
 
+        private static DriveInfo[] FixedDrives()
+        {
+            return DriveInfo.GetDrives().Where(d => d.DriveType == DriveType.Fixed).ToArray();
+        }
+
         private static void AddProcesses(Func<ManagementObject> add)
         {
+            DateTime boot = BootTime();
             foreach (string dir in Directory.GetDirectories("/proc"))
             {
                 uint id;
@@ -178,7 +184,7 @@ namespace System.Management
                     o.Properties.Add("ProcessId", id);
                     o.Properties.Add("Caption", name);
                     o.Properties.Add("CommandLine", commandLine);
-                    o.Properties.Add("CreationDate", CimDate(BootTime().AddSeconds(long.Parse(fields[19]) / 100.0)), CimType.DateTime);
+                    o.Properties.Add("CreationDate", CimDate(boot.AddSeconds(long.Parse(fields[19]) / 100.0)), CimType.DateTime);
                 }
                 catch (IOException) { } // ended while read
             }
