@@ -52,11 +52,9 @@ namespace System.Management
         public ManagementScope(ManagementPath path, ConnectionOptions options)
         {
             Path = path;
-            Options = options;
         }
 
         public ManagementPath Path { get; private set; }
-        public ConnectionOptions Options { get; private set; }
         public bool IsConnected { get; private set; }
 
         /// <summary>Lower-case namespace, the key of what the stand-in keeps.</summary>
