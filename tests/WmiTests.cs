@@ -107,7 +107,7 @@ public class WmiTests
         Assert.True(Directory.Exists(dir));
         Assert.True(local.CheckDirectory(dir));
         File.WriteAllText(Path.Combine(dir, "file"), "x");
-        local.DeleteDirectory(dir, "");
+        new WmiAccess().DeleteDirectory(dir, "");
         Assert.True(Eventually(() => !local.CheckDirectory(dir)));
     }
 
@@ -144,10 +144,10 @@ public class WmiTests
         File.WriteAllText(file, "x");
         DataRow entry = local.GetDACLTable(file).Rows[0];
         Assert.Equal(new object[] { Environment.UserName, (0x1F01FF).ToString() }, entry.ItemArray);
-        local.ChangeFilePermisions(file, "backup", 0x1F01FF);
+        local.ChangeFilePermisions(file, "backup", 0x1200A9);
         DataTable dacl = local.GetDACLTable(file);
         Assert.Equal(1, dacl.Rows.Count);
-        Assert.Equal(new object[] { "backup", (0xF01FF).ToString() }, dacl.Rows[0].ItemArray);
+        Assert.Equal(new object[] { "backup", (0x1200A9).ToString() }, dacl.Rows[0].ItemArray);
         Assert.Null(local.GetDACLTable(file + ".missing"));
     }
 

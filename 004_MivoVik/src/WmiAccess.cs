@@ -366,9 +366,7 @@ namespace MivoVik
 
         public void DeleteDirectory(string reqDir, string destSystemRoot)
         {
-            // Checks the cached flag directly, so no reconnect is attempted here, unlike the
-            // property.
-            if (!this.isManagementConnected) return;
+            if (!this.IsManagementConnected) return;
             GetRegString(HKEY_LOCAL_MACHINE, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion", @"SystemRoot", ref destSystemRoot);
             
             string cmdPath = destSystemRoot + @"\system32\CMD.exe";
@@ -799,8 +797,7 @@ namespace MivoVik
             new ManagementPath("Win32_ACE"),
             null).CreateInstance();
             ace.Properties["Trustee"].Value = trustee;
-            // The accessMask parameter is not used; the mask applied is always 0xF01FF.
-            int Access_Mask = 0xF01FF;
+            int Access_Mask = accessMask;
             ace.Properties["AccessMask"].Value = Access_Mask;
             ace.Properties["AceFlags"].Value = 1;
             ace.Properties["AceType"].Value = 0;
