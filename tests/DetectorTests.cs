@@ -45,6 +45,12 @@ public class DetectorTests
         Assert.Empty(table.GetParams("Nowhere"));
         Assert.Equal("3", table.GetParamSubString("Processing", "Threshold"));
         Assert.Null(table.GetParamSubString("Processing", "threshold"));
+
+        table.ParamsDs.AcceptChanges(); // accepted rows stay in Rows once deleted
+        table.DeleteParam("Processing", "Mode");
+        table.ChangeParam("Acquisition", "Gain", "5");
+        Assert.Equal("5", ((Hashtable)table.GetDetectionTable()["Acquisition"])["Gain"]);
+        Assert.Equal(2, table.GetSections().Count);
     }
 
     [Fact]

@@ -101,12 +101,12 @@ namespace Detector.DataManagement
         public Hashtable GetDetectionTable()
         {
             Hashtable rt = new Hashtable();
-            // Rows deleted but not yet accepted are still in Rows and are not ParamsTableRow-safe
-            // to read. Callers should expect only live rows here.
+            // Rows deleted but not yet accepted are still in Rows and cannot be read, so they are
+            // skipped and only live rows are returned.
             foreach (DataRow drRow in ParamsDs.ParamsTable.Rows)
             {
                 ExtractedParamsDS.ParamsTableRow row = drRow as ExtractedParamsDS.ParamsTableRow;
-                if (row != null)
+                if (row != null && row.RowState != DataRowState.Deleted)
                 {
                     // The result is a Hashtable of sections, each holding a Hashtable from
                     // parameter name to value, with null values stored as empty strings.
@@ -137,7 +137,7 @@ namespace Detector.DataManagement
             foreach (DataRow drRow in ParamsDs.ParamsTable.Rows)
             {
                 ExtractedParamsDS.ParamsTableRow row = drRow as ExtractedParamsDS.ParamsTableRow;
-                if (row != null)
+                if (row != null && row.RowState != DataRowState.Deleted)
                 {
                     if (!rt.Contains(row.SectionName))
                     {
