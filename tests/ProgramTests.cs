@@ -30,10 +30,11 @@ public class ProgramTests
         Assert.True(Directory.Exists(kept));
         Assert.Contains("Finished successfully", File.ReadAllText(log));
 
-        string otherKind = Cache(windir, "unmanaged", "12.0.2");
-        Assert.Equal(0, Machine.Run("CleanInstallerCache.exe", "/type Managed /version 12.0.", windir, "windir=" + windir));
+        string otherKind = Cache(windir, "unmanaged", "12.0.2"), otherVersion = Cache(windir, "managed", "14.0.1");
+        Assert.Equal(0, Machine.Run("CleanInstallerCache.exe", "/type Managed /version 12.0.;", windir, "windir=" + windir));
         Assert.False(Directory.Exists(kept));
         Assert.True(Directory.Exists(otherKind));
+        Assert.True(Directory.Exists(otherVersion));
     }
 
     [Fact]

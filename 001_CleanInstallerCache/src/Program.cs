@@ -55,10 +55,9 @@ namespace CleanInstallerCache
                     }
 
 
-                    // Empty entries are kept, for example from "11.0.;" or a trailing separator.
-                    // An empty string is contained in every path, so such an entry selects every
-                    // folder under the scanned caches.
-                    string[] versions = searchVer.Split(new char[] { ';', ',' });
+                    // Empty entries, for example from "11.0.;" or a trailing separator, are dropped:
+                    // an empty string is contained in every path and would select every folder.
+                    string[] versions = searchVer.Split(new char[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries);
 
                     string windir = System.Environment.GetEnvironmentVariable("windir");
                     string[] folders = null;
