@@ -72,11 +72,12 @@ public class MivoVikTests
         {
             Logger.Fatal("sent " + marker);
             Logger.Error("sent " + marker, new InvalidOperationException("cause"));
+            Logger.Error(new StringBuilder("sent " + marker));
         }
         finally
         {
             EventLogWriter.EventViewerReportLevel = "None";
         }
-        Assert.Equal(2, entries());
+        Assert.Equal(3, entries());
     }
 }

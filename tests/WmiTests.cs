@@ -144,6 +144,13 @@ public class WmiTests
         File.WriteAllText(file, "x");
         DataRow entry = local.GetDACLTable(file).Rows[0];
         Assert.Equal(new object[] { Environment.UserName, (0x1F01FF).ToString() }, entry.ItemArray);
+        ManagementObject setting = new ManagementObject(new ManagementScope(WmiAccess.WMICimV2Namespace), new ManagementPath("Win32_LogicalFileSecuritySetting.Path='" + file + "'"), null);
+        ManagementBaseObject descriptor = (ManagementBaseObject)setting.InvokeMethod("GetSecurityDescriptor", null, null)["Descriptor"];
+        descriptor["Dacl"] = new[] { ((Array)descriptor["Dacl"]).GetValue(0), ((Array)descriptor["Dacl"]).GetValue(0) };
+        ManagementBaseObject parameters = setting.GetMethodParameters("SetSecurityDescriptor");
+        parameters["Descriptor"] = descriptor;
+        setting.InvokeMethod("SetSecurityDescriptor", parameters, null);
+        Assert.Equal(2, local.GetDACLTable(file).Rows.Count);
         local.ChangeFilePermisions(file, "backup", 0x1200A9);
         DataTable dacl = local.GetDACLTable(file);
         Assert.Equal(1, dacl.Rows.Count);

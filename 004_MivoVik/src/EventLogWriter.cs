@@ -13,7 +13,7 @@ namespace MivoVik
 					EventLog.WriteEntry("SR-" + currentSession, msgToEventlog, typeEvent);
 				}
 				catch (Exception e) {
-					Logger.EventLogWriterError("Write to event viewer was denied , exception :" + e.Data);
+					Logger.EventLogWriterError("Write to event viewer was denied , exception :" + e.Message);
 				}
 			}
 		}

@@ -58,7 +58,7 @@ namespace MivoVik
 			string lastAccessTime;
 			var lastAccessDate = File.GetLastAccessTime(currentLog);
 			lastAccessDate = lastAccessDate.ToLocalTime();
-			lastAccessTime = lastAccessDate.ToString("d-M-y_h_m_ss_ffff");
+			lastAccessTime = lastAccessDate.ToString("d-M-y_H_m_ss_ffff");
 			newName = string.Format(@"{0}\{1}.txt", Directory.GetParent(currentLog), lastAccessTime);
 			try
 			{
@@ -184,7 +184,7 @@ namespace MivoVik
 		/// <param name="additionalInfo"> Additional information </param>
 		public static void Fatal(object message, Exception t, NameValueCollection additionalInfo)
 		{
-			EventLogWriter.WriteToEventViewer((string) message + "\n Exception definition" + t.Data, EventLogEntryType.Error, "Error");
+			EventLogWriter.WriteToEventViewer(message + "\n Exception definition" + t.Message, EventLogEntryType.Error, "Error");
 			Log4NetLogger.Fatal(FormatMessage(message), t);
 		}
 
@@ -195,7 +195,7 @@ namespace MivoVik
 		/// <param name="t"> The Exception to log</param>
 		public static void Fatal(object message, Exception t)
 		{
-			EventLogWriter.WriteToEventViewer((string) message + "\n Exception definition" + t.Data,  EventLogEntryType.Error, "Error");
+			EventLogWriter.WriteToEventViewer(message + "\n Exception definition" + t.Message,  EventLogEntryType.Error, "Error");
 			Log4NetLogger.Fatal(FormatMessage(message), t);
 			Publish(t);
 		}
@@ -206,7 +206,7 @@ namespace MivoVik
 		/// <param name="message">The message to log.</param>
 		public static void Fatal(object message)
 		{
-			EventLogWriter.WriteToEventViewer("Message:\n" + (string)message, EventLogEntryType.Error, "Error");
+			EventLogWriter.WriteToEventViewer("Message:\n" + message, EventLogEntryType.Error, "Error");
 			Log4NetLogger.Fatal(FormatMessage(message));
 		}
 
@@ -218,7 +218,7 @@ namespace MivoVik
 		/// <param name="additionalInfo"> Additional information </param>
 		public static void Error(object message, Exception t, NameValueCollection additionalInfo)
 		{
-			EventLogWriter.WriteToEventViewer("Message:\n" + (string)message + "\n\nException:\n" + t.Data, EventLogEntryType.Error, "Error");
+			EventLogWriter.WriteToEventViewer("Message:\n" + message + "\n\nException:\n" + t.Message, EventLogEntryType.Error, "Error");
 			Log4NetLogger.Error(FormatMessage(message), t);
 		}
 
@@ -229,7 +229,7 @@ namespace MivoVik
 		/// <param name="t"> The Exception to log</param>
 		public static void Error(object message, Exception t)
 		{
-			EventLogWriter.WriteToEventViewer("Message:\n" + (string)message + "\n\nException:\n" + t.Message, EventLogEntryType.Error, "Error");
+			EventLogWriter.WriteToEventViewer("Message:\n" + message + "\n\nException:\n" + t.Message, EventLogEntryType.Error, "Error");
 			Log4NetLogger.Error(FormatMessage(message), t);
 			Publish(t);
 		}
@@ -240,7 +240,7 @@ namespace MivoVik
 		/// <param name="message">The message to log.</param>
 		public static void Error(object message)
 		{
-			EventLogWriter.WriteToEventViewer("Message:\n" + (string)message, EventLogEntryType.Error, "Error");
+			EventLogWriter.WriteToEventViewer("Message:\n" + message, EventLogEntryType.Error, "Error");
 			Log4NetLogger.Error(FormatMessage(message));
 		}
 

@@ -358,7 +358,7 @@ namespace MivoVik
             this.managementScope,
             new ManagementPath("Win32_SecurityDescriptor"),
             null);
-            ManagementObject securityDescriptor = sdClass;
+            ManagementObject securityDescriptor = sdClass.CreateInstance();
             securityDescriptor.Properties["Dacl"].Value =
             new object[] { ace };
             return securityDescriptor;
@@ -697,21 +697,23 @@ namespace MivoVik
                     Logger.Error(@"Process files not found " + fileName);
                     return 0;
                 }                
-                Process p = new Process();
-                p.StartInfo.WorkingDirectory = Path.GetDirectoryName(fileName);
-                p.StartInfo.FileName = fileName;
-                p.StartInfo.CreateNoWindow = true;
-                p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                p.StartInfo.UseShellExecute = false;
-                if (arguments.Trim().Length > 0) p.StartInfo.Arguments = arguments.Trim();
-                if (!p.Start())
+                using (Process p = new Process())
                 {
-                    Logger.Error(@"Failed to start Process Local: " + fileName + "args: " + argumentsWithOutPasswrd);
-                    return 0;
+                    p.StartInfo.WorkingDirectory = Path.GetDirectoryName(fileName);
+                    p.StartInfo.FileName = fileName;
+                    p.StartInfo.CreateNoWindow = true;
+                    p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                    p.StartInfo.UseShellExecute = false;
+                    if (arguments.Trim().Length > 0) p.StartInfo.Arguments = arguments.Trim();
+                    if (!p.Start())
+                    {
+                        Logger.Error(@"Failed to start Process Local: " + fileName + "args: " + argumentsWithOutPasswrd);
+                        return 0;
+                    }
+                        // Returns as soon as the process starts, without waiting on it; the Process
+                        // object is disposed on return.
+                        return (uint)(p.Id); 
                 }
-                    // Returns as soon as the process starts; the Process object is not disposed or
-                    // waited on.
-                    return (uint)(p.Id); 
             }
             catch (Exception e)
             {
@@ -801,9 +803,8 @@ namespace MivoVik
             ace.Properties["AccessMask"].Value = Access_Mask;
             ace.Properties["AceFlags"].Value = 1;
             ace.Properties["AceType"].Value = 0;
-            // The new entry overwrites the first existing entry in place instead of being added;
-            // an empty DACL makes SetValue throw.
-            dacl.SetValue(ace, 0);
+            // The new entry replaces all existing entries, so the DACL holds it alone.
+            dacl = new ManagementBaseObject[] { ace };
             descriptor.Properties["Dacl"].Value = dacl;
             ManagementBaseObject prms = fileSetting.GetMethodParameters("SetSecurityDescriptor");
             prms["Descriptor"] = descriptor;

@@ -253,6 +253,7 @@ namespace System.Management
                     if (!Directory.Exists(path)) return 24; // unknown directory
                     if (Instances(target.Scope, "Win32_Share", new List<string>()).Any(o => string.Equals((string)o["Name"], name, StringComparison.OrdinalIgnoreCase)))
                         return 22; // duplicate share
+                    if (inParams["Access"] is ManagementClass) return 21; // invalid parameter: a class, not a descriptor
                     ManagementObject share = new ManagementObject(target.Scope, new ManagementPath("Win32_Share"), null);
                     share.Properties.Add("Name", name);
                     share.Properties.Add("Path", path);
