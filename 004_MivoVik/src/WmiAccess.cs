@@ -710,9 +710,9 @@ namespace MivoVik
                         Logger.Error(@"Failed to start Process Local: " + fileName + "args: " + argumentsWithOutPasswrd);
                         return 0;
                     }
-                        // Returns as soon as the process starts, without waiting on it; the Process
-                        // object is disposed on return.
-                        return (uint)(p.Id); 
+                    // Returns as soon as the process starts, without waiting on it; the Process
+                    // object is disposed on return.
+                    return (uint)(p.Id); 
                 }
             }
             catch (Exception e)
