@@ -137,7 +137,7 @@ namespace MivoVik
 				aes.Mode = CipherMode.CBC;
 				aes.Padding = PaddingMode.None;
 
-				using (ICryptoTransform cryptoTransform = p_operation == Operation.Encrypt ? (ICryptoTransform) aes.CreateEncryptor() : aes.CreateDecryptor())
+				using (ICryptoTransform cryptoTransform = p_operation == Operation.Encrypt ? aes.CreateEncryptor() : aes.CreateDecryptor())
 				{
 					using (var memStream = new MemoryStream())
 					{

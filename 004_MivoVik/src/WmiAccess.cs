@@ -312,7 +312,7 @@ namespace MivoVik
 
         private int GetRemoteHostWindowsVersion()
         {
-            string remoteVersionString = this.GetInstanceParam(OperatingSystemClass, "Version").ToString();
+            string remoteVersionString = this.GetInstanceParam(OperatingSystemClass, "Version");
             string versionMajor = remoteVersionString.Split('.')[0];
             // Takes the major part of a version such as "10.0.19045", giving 10.
             return int.Parse(versionMajor);
@@ -321,9 +321,7 @@ namespace MivoVik
         public void RemoveShare(string shareName)
         {                       
             if (!this.IsManagementConnected || !this.IsRegScopeConnected) return;           
-            string queryText = string.Format("Select * From win32_share where Name= '{0}'",shareName);
-            // Backslashes and single quotes are escaped for the WQL string literal; the unescaped
-            // queryText above is not used.
+            // Backslashes and single quotes are escaped for the WQL string literal.
             string escapedShareName = (shareName ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'");
             ManagementObjectCollection manColl = this.GetSingleInstanceParamCol("win32_share", new string[]{"*"}, string.Format("Name='{0}'",escapedShareName));
             
@@ -456,7 +454,7 @@ namespace MivoVik
                 // the call did not throw.
                 inParams["sValue"] = value;
 
-                ManagementBaseObject outParams = mcInstClass.InvokeMethod(action, inParams, null);
+                mcInstClass.InvokeMethod(action, inParams, null);
                 return true;
             }
 
@@ -467,7 +465,7 @@ namespace MivoVik
             }
         }
 
-        public bool GetRegString(UInt32 hklm, string key, string valueNake, ref string data)
+        public bool GetRegString(UInt32 hklm, string key, string valueName, ref string data)
         {
             data = string.Empty;
             try
@@ -475,12 +473,12 @@ namespace MivoVik
                 Object tmpresult;
                 // A missing value, or no connection, returns true with empty data, so success does
                 // not mean the value exists.
-                if (((tmpresult = this.GetReg("GetStringValue", hklm, key, valueNake)) == null)) return true;
+                if (((tmpresult = this.GetReg("GetStringValue", hklm, key, valueName)) == null)) return true;
                 // Compares against typeof(string) through data, which was just set to an empty
                 // string.
                 if ((tmpresult.GetType() != data.GetType())) 
                 { 
-                    Logger.Error(string.Format(@"\{0}\{1} registry is not a string type on {2}", key, valueNake,this.ConnectionInfo.Address));
+                    Logger.Error(string.Format(@"\{0}\{1} registry is not a string type on {2}", key, valueName,this.ConnectionInfo.Address));
                     return false;
                 }
                 data = (string)tmpresult;
@@ -600,8 +598,7 @@ namespace MivoVik
         {
             try
             {
-                string serverName = GetInstanceParam(WmiAccess.ComputerSystemClassName, "DNSHostName");
-                return serverName;
+                return GetInstanceParam(WmiAccess.ComputerSystemClassName, "DNSHostName");
 
             }
             catch (Exception)
@@ -799,8 +796,7 @@ namespace MivoVik
             new ManagementPath("Win32_ACE"),
             null).CreateInstance();
             ace.Properties["Trustee"].Value = trustee;
-            int Access_Mask = accessMask;
-            ace.Properties["AccessMask"].Value = Access_Mask;
+            ace.Properties["AccessMask"].Value = accessMask;
             ace.Properties["AceFlags"].Value = 1;
             ace.Properties["AceType"].Value = 0;
             // The new entry replaces all existing entries, so the DACL holds it alone.
@@ -850,8 +846,7 @@ namespace MivoVik
 
         public DataTable PerformQuery(ManagementScope scope,string queryString)
         {  
-            ManagementObjectCollection queryCollection = this.PerformQuery(queryString, scope);
-            return ManagementCollection2DataTable(queryCollection); 
+            return ManagementCollection2DataTable(this.PerformQuery(queryString, scope));
         }
 
         public ManagementObjectCollection PerformQuery(string queryString, ManagementScope scope)
@@ -862,8 +857,7 @@ namespace MivoVik
             if (!scope.IsConnected) scope.Connect();
             ObjectQuery objQuery = new ObjectQuery(queryString);
             ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, objQuery);
-            ManagementObjectCollection queryCollection = searcher.Get();
-            return queryCollection;           
+            return searcher.Get();
         }
 
         public DataTable PerformQuery(string queryString)
@@ -880,7 +874,6 @@ namespace MivoVik
             int min = 0;
             int seg = 0;
             int ms = 0;
-            DateTime fecha;
 
             if (objFecha == null)
             {
@@ -890,7 +883,7 @@ namespace MivoVik
             {
                 string sFecha = objFecha as string;
 
-                if ((String.Empty == sFecha) || ((string)null == sFecha))
+                if ((String.Empty == sFecha) || (null == sFecha))
                 {
                     return DateTime.MinValue;
                 }
@@ -959,8 +952,7 @@ namespace MivoVik
                             ms = int.Parse(tmpValue);
                         }
 
-                        fecha = new DateTime(año, mes, dia, hora, min, seg, ms);
-                        return fecha;
+                        return new DateTime(año, mes, dia, hora, min, seg, ms);
                     }
                 }
             }
@@ -1006,8 +998,7 @@ namespace MivoVik
         public ArrayList GetInfoFromSingleInstance(string InstanceName, ArrayList properties)
         {
             ManagementClass WMIclass = new ManagementClass(managementScope, new ManagementPath(InstanceName), null);
-            ArrayList returnArray = GetInfoFromInstanceIntr(WMIclass, properties);
-            return returnArray;
+            return GetInfoFromInstanceIntr(WMIclass, properties);
         }
 
         /// <summary>
@@ -1063,7 +1054,6 @@ namespace MivoVik
 
         public DataTable ManagementCollection2DataTable(ManagementObjectCollection collection)
         {
-            string[] items = new string[] { };
             DataTable returnTable = new DataTable("Table0");
             try
             {
@@ -1101,7 +1091,7 @@ namespace MivoVik
                                 object date = ToDateTime(o[column.ColumnName]);
                                 // ToDateTime never returns null, so an unparsable or empty CIM
                                 // date is stored as DateTime.MinValue, not DBNull.
-                                r[column] = date ?? (object)DBNull.Value;
+                                r[column] = date ?? DBNull.Value;
                             }
                             else
                             {
@@ -1112,7 +1102,7 @@ namespace MivoVik
                                     // rather than failing the row.
                                     if (!o[column.ColumnName].Equals(null) && o[column.ColumnName].GetType().FullName == "System.String[]")
                                     {
-                                        String[] stringArray = (((string[])(o[column.ColumnName])));
+                                        String[] stringArray = (string[])o[column.ColumnName];
                                         String result = String.Empty;
                                         // Arrays of strings are flattened to one text value, each
                                         // element followed by ";", so {"a","b"} becomes "a;b;".
@@ -1124,13 +1114,13 @@ namespace MivoVik
                                     else
                                     {
                                         var valueToReturn = o[column.ColumnName];
-                                        r[column] = valueToReturn ?? (object)DBNull.Value;
+                                        r[column] = valueToReturn ?? DBNull.Value;
                                     }
                                 }
                                 catch
                                 {
                                     var valueToReturn = o[column.ColumnName];
-                                    r[column] = valueToReturn ?? (object)DBNull.Value;
+                                    r[column] = valueToReturn ?? DBNull.Value;
                                 }
                             }
                         }
