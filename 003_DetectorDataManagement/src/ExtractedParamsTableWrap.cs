@@ -47,7 +47,7 @@ namespace Detector.DataManagement
             {
                 InsertParam(item.Section, item.Parameter, item.Value);
             }
-            catch (ConstraintException cex)
+            catch (ConstraintException)
             {
             }
         }
@@ -65,7 +65,7 @@ namespace Detector.DataManagement
                 InsertParam(section, param, value);
 
             }
-            catch (ConstraintException cex)
+            catch (ConstraintException)
             {
             }
         }
@@ -76,7 +76,6 @@ namespace Detector.DataManagement
                 ParamsDs.ParamsTable.FindBySectionNameParamName(section, param);
             if (p != null)
             {
-                var strValue = p[ParamsDs.ParamsTable.ValueColumn.ColumnName].ToString();
                 // The row indexer returns DBNull rather than null for an empty value, so this
                 // check always passes and a found row is always deleted.
                 if (p[ParamsDs.ParamsTable.ValueColumn.ColumnName] != null)
@@ -229,7 +228,7 @@ namespace Detector.DataManagement
                 ParamsDs.WriteXml(fileName);
                 return true;
             }
-            catch (ConstraintException ex)
+            catch (ConstraintException)
             {
                 Logger.Warn(string.Format("Failed to write table to XML: {0}", fileName));
                 return false;
