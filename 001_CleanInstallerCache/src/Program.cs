@@ -60,8 +60,8 @@ namespace CleanInstallerCache
                     string[] versions = searchVer.Split(new char[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries);
 
                     string windir = System.Environment.GetEnvironmentVariable("windir");
-                    string[] folders = null;
-                    string[] folders2 = null;
+                    string[] managedFolders = null;
+                    string[] unmanagedFolders = null;
                     string managedDir = string.Format(@"{0}\Installer\$PatchCache$\managed", windir);
                     string unmanagedDir = string.Format(@"{0}\Installer\$PatchCache$\unmanaged", windir);
 
@@ -77,25 +77,25 @@ namespace CleanInstallerCache
                         // The list holds every nested directory, parents before children. After a
                         // parent is deleted, its children no longer exist, so the Directory.Exists
                         // check skips them.
-                        folders = Directory.GetDirectories(managedDir, "*", System.IO.SearchOption.AllDirectories);
+                        managedFolders = Directory.GetDirectories(managedDir, "*", System.IO.SearchOption.AllDirectories);
                         if (logFile != null)
-                            logFile.WriteLine("found {0} in directory {1}", folders.Length, managedDir);
-                        Console.WriteLine("found {0} in directory {1}", folders.Length, managedDir);
+                            logFile.WriteLine("found {0} in directory {1}", managedFolders.Length, managedDir);
+                        Console.WriteLine("found {0} in directory {1}", managedFolders.Length, managedDir);
                     }
 
                     if ((searchType.ToLower() == "all" || searchType.ToLower() == "unmanaged") && Directory.Exists(unmanagedDir))
                     {
-                        folders2 = Directory.GetDirectories(unmanagedDir, "*", System.IO.SearchOption.AllDirectories);
+                        unmanagedFolders = Directory.GetDirectories(unmanagedDir, "*", System.IO.SearchOption.AllDirectories);
                         if (logFile != null)
-                            logFile.WriteLine("found {0} in directory {1}", folders2.Length, unmanagedDir);
-                        Console.WriteLine("found {0} in directory {1}", folders2.Length, unmanagedDir);
+                            logFile.WriteLine("found {0} in directory {1}", unmanagedFolders.Length, unmanagedDir);
+                        Console.WriteLine("found {0} in directory {1}", unmanagedFolders.Length, unmanagedDir);
                     }
 
 
 
-                    if (folders != null)
+                    if (managedFolders != null)
                     {
-                        foreach (string folder in folders)
+                        foreach (string folder in managedFolders)
                         {
                             Console.WriteLine("found directory {0}", folder);
                             if (logFile != null)
@@ -135,9 +135,9 @@ namespace CleanInstallerCache
                         }
                     }
 
-                    if (folders2 != null)
+                    if (unmanagedFolders != null)
                     {
-                        foreach (string folder in folders2)
+                        foreach (string folder in unmanagedFolders)
                         {
                             Console.WriteLine("found directory {0}", folder);
                             if (logFile != null)
