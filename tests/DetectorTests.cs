@@ -16,7 +16,7 @@ public class DetectorTests
     }
 
     [Fact]
-    public void D1_InsertChangeDeleteAndGetEntries()
+    public void InsertChangeDeleteAndGetEntries()
     {
         ExtractedParamsTableWrap table = Sample();
         table.InsertParam("Acquisition", "Gain", "4");
@@ -32,7 +32,7 @@ public class DetectorTests
     }
 
     [Fact]
-    public void D2_ReadsTheEntriesBackAsTables()
+    public void ReadsTheEntriesBackAsTables()
     {
         ExtractedParamsTableWrap table = Sample();
         Hashtable detection = table.GetDetectionTable();
@@ -54,7 +54,7 @@ public class DetectorTests
     }
 
     [Fact]
-    public void D3_ExportsToIni()
+    public void ExportsToIni()
     {
         ExtractedParamsTableWrap table = Sample();
         table.DeleteParam("Processing", "Mode");
@@ -62,7 +62,7 @@ public class DetectorTests
     }
 
     [Fact]
-    public void D4_ExportsToXmlAndImportsItAgain()
+    public void ExportsToXmlAndImportsItAgain()
     {
         string file = Path.Combine(Machine.NewDir("d4"), "params.xml");
         Assert.True(Sample().ExportToXMLFile(file));

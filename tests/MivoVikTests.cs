@@ -14,7 +14,7 @@ public class MivoVikTests
     }
 
     [Fact]
-    public void V1_EncryptsAndDecryptsStringsAndBytes()
+    public void EncryptsAndDecryptsStringsAndBytes()
     {
         string encrypted = EncryptionManager.Encrypt("Server Readiness");
         Assert.Equal(32, encrypted.Length);
@@ -36,7 +36,7 @@ public class MivoVikTests
     }
 
     [Fact]
-    public void V2_LogsToTheConfiguredFileAndRotatesIt()
+    public void LogsToTheConfiguredFileAndRotatesIt()
     {
         string log = Path.Combine(Machine.Bin, "MivoVik.log");
         string marker = Guid.NewGuid().ToString("N");
@@ -48,7 +48,7 @@ public class MivoVikTests
         Logger.Debug("started " + marker);
         string text = LogText(log);
         Assert.DoesNotContain("stopped " + marker, text);
-        Assert.Contains("MivoVikTests.V2_LogsToTheConfiguredFileAndRotatesIt: started " + marker, text);
+        Assert.Contains("MivoVikTests.LogsToTheConfiguredFileAndRotatesIt: started " + marker, text);
 
         string[] before = Directory.GetFiles(Machine.Bin, "*.txt");
         Logger.ChangeLogFile(log);
@@ -60,7 +60,7 @@ public class MivoVikTests
     }
 
     [Fact]
-    public void V3_ErrorsReachTheEventLogWhenTheReportLevelMatches()
+    public void ErrorsReachTheEventLogWhenTheReportLevelMatches()
     {
         string marker = Guid.NewGuid().ToString("N");
         Func<int> entries = () => !EventLog.Exists("Application") ? 0 : new EventLog("Application").Entries.Cast<EventLogEntry>().Count(e => e.Message.Contains(marker) && e.Source == "SR-General");

@@ -15,7 +15,7 @@ public class ProgramTests
     }
 
     [Fact]
-    public void C1_DeletesTheCacheFoldersOfTheVersions()
+    public void DeletesTheCacheFoldersOfTheVersions()
     {
         string windir = Machine.NewDir("c1");
         string old = Cache(windir, "managed", "11.0.50727"), kept = Cache(windir, "managed", "12.0.1"), unmanaged = Cache(windir, "unmanaged", "15.2.3");
@@ -38,7 +38,7 @@ public class ProgramTests
     }
 
     [Fact]
-    public void C2_UsageAndAMissingValueExitWithOne()
+    public void UsageAndAMissingValueExitWithOne()
     {
         string windir = Machine.NewDir("c2");
         string folder = Cache(windir, "managed", "11.0.1");
@@ -48,7 +48,7 @@ public class ProgramTests
     }
 
     [Fact]
-    public void M1_ShowsTheServerReadinessMessage()
+    public void ShowsTheServerReadinessMessage()
     {
         MethodInfo main = Assembly.Load("SRMessenger").GetType("SRMessenger.Messenger").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
         Thread ui = new Thread(() => main.Invoke(null, new object[] { new[] { "Admin", "disk", "full" } }));
@@ -95,7 +95,7 @@ public class ProgramTests
     }
 
     [Fact]
-    public void S1_DeletesTheOldestHotFixesUntilRetainDaysOrMinGb()
+    public void DeletesTheOldestHotFixesUntilRetainDaysOrMinGb()
     {
         string dir = Software("10", "1000000", Validation("Std", "0"), 100, 50, 1);
         Assert.Equal(0, RunCleanup(dir));
@@ -111,7 +111,7 @@ public class ProgramTests
     }
 
     [Fact]
-    public void S2_TooLittleFreeSpaceForThePlatformExitsWithMinusOne()
+    public void TooLittleFreeSpaceForThePlatformExitsWithMinusOne()
     {
         string dir = Software("10", "0", Validation("Other", "0") + Validation("Lite,Std", "1000000"));
         Assert.Equal(255, RunCleanup(dir)); // -1 as a Unix exit status

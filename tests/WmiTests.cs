@@ -28,7 +28,7 @@ public class WmiTests
     }
 
     [Fact]
-    public void W1_ConnectsToEachNamespaceLocallyAndOverLoopback()
+    public void ConnectsToEachNamespaceLocallyAndOverLoopback()
     {
         Assert.True(local.IsManagementConnected && local.IsRegScopeConnected && local.IsSrScopeConnected);
         Assert.True(remote.IsManagementConnected && remote.IsRegScopeConnected && remote.IsSrScopeConnected);
@@ -36,7 +36,7 @@ public class WmiTests
     }
 
     [Fact]
-    public void W2_QueriesClassesIntoTables()
+    public void QueriesClassesIntoTables()
     {
         Assert.Equal(Dns.GetHostName(), local.GetServerName());
         Assert.Equal(Environment.Is64BitOperatingSystem, local.Is64BitPlatform());
@@ -55,7 +55,7 @@ public class WmiTests
     }
 
     [Fact]
-    public void W3_ReadsAndWritesTheRegistry()
+    public void ReadsAndWritesTheRegistry()
     {
         string text = null;
         uint number = 0;
@@ -79,7 +79,7 @@ public class WmiTests
     }
 
     [Fact]
-    public void W4_RunsProcessesAndTellsWhetherTheyRun()
+    public void RunsProcessesAndTellsWhetherTheyRun()
     {
         string sleeper = Path.Combine(Machine.NewDir("w4"), "wmisleeper");
         File.Copy("/bin/sleep", sleeper);
@@ -97,7 +97,7 @@ public class WmiTests
     }
 
     [Fact]
-    public void W5_CreatesChecksAndDeletesDirectories()
+    public void CreatesChecksAndDeletesDirectories()
     {
         string systemRoot = Machine.NewDir("windows");
         File.Copy(Path.Combine(Machine.Bin, "CMD.exe"), Path.Combine(Directory.CreateDirectory(Path.Combine(systemRoot, "system32")).FullName, "CMD.exe"));
@@ -112,7 +112,7 @@ public class WmiTests
     }
 
     [Fact]
-    public void W6_SharesAFolderForTheAdministrators()
+    public void SharesAFolderForTheAdministrators()
     {
         string name = "share" + Guid.NewGuid().ToString("N").Substring(0, 6), dir = Machine.NewDir("w6");
         string admins = File.ReadAllLines("/etc/group").Select(l => l.Split(':')).First(f => f[2] == "0")[0];
@@ -128,7 +128,7 @@ public class WmiTests
     }
 
     [Fact]
-    public void W7_InstallsAnMsiPackage()
+    public void InstallsAnMsiPackage()
     {
         string package = Path.Combine(Machine.NewDir("w7"), "Agent.msi");
         File.WriteAllText(package, "msi");
@@ -138,7 +138,7 @@ public class WmiTests
     }
 
     [Fact]
-    public void W8_ReadsAndChangesAFilesDacl()
+    public void ReadsAndChangesAFilesDacl()
     {
         string file = Path.Combine(Machine.NewDir("w8"), "settings.ini");
         File.WriteAllText(file, "x");
@@ -159,7 +159,7 @@ public class WmiTests
     }
 
     [Fact]
-    public void W9_FindsTheSrProvidersSingleInstance()
+    public void FindsTheSrProvidersSingleInstance()
     {
         Assert.Null(local.FindClassSingleInstance());
         Assert.False(local.IsSrInstanced);
